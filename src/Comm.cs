@@ -12,7 +12,7 @@ namespace Ud700Dali
     /// </summary>
     public class Comm
     {
-        public enum OpenResult { Ok, Error };
+        public enum OpenResult { OpenOk, Error };
 
 
         public delegate void ChangeDetectState(Comm comm, string port_name, int progress, bool connect);
@@ -83,7 +83,7 @@ namespace Ud700Dali
                     // this.
                     port.ReceivedBytesThreshold = InputBuffer.Length;
                     CommPort = port;
-                    res = OpenResult.Ok;
+                    res = OpenResult.OpenOk;
                 }
             }
             catch (Exception)
