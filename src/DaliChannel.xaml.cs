@@ -197,8 +197,9 @@ namespace Ud700Dali
 
 				for (int i = 0; i < Scenes.Length; i++)
 				{
-					// Math.Round rounds halves to even, so 2.5 gives 2.
-					result.Scenes[i] = (byte) Math.Round(Scenes[i].Value);
+					// Value's 255 marks a masked scene, which stays 255; any other is stored as its
+					// DALI level.
+					result.Scenes[i] = (Scenes[i].Value == 255) ? (byte) 255 : Scenes[i].DaliLevel;
 				}
 
 				result.FadeTime = FadeTime;
@@ -270,6 +271,7 @@ namespace Ud700Dali
 				if (item != null)
 				{
 					// Child order in the XAML fixes the scene index.
+					(item as SceneControl).SceneNumber = n;
 					Scenes[n++] = item as SceneControl;
 				}
 			}
