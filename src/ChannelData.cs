@@ -252,7 +252,7 @@ namespace Ud700Dali
                             break;
 
                         case CHUNK_FADE_TIME:
-                            FadeTime = (byte)chunk_value;
+                            FadeTime = (ushort)chunk_value;
                             break;
 
                         case CHUNK_FADE_RATE:

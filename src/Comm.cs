@@ -145,7 +145,7 @@ namespace Ud700Dali
             if (data == MSG_ESCAPE || data == MSG_FLAG)
             {
                 Message_WriteNoEsc(MSG_ESCAPE);
-                data |= MSG_ESCAPE_MASK;
+                data ^= MSG_ESCAPE_MASK;
             }
 
             Message_WriteNoEsc(data);
@@ -205,7 +205,7 @@ namespace Ud700Dali
             try
             {
                 Message_Write((byte)MsgBuffer_Chk);
-                Message_Write(MSG_FLAG);
+                Message_WriteNoEsc(MSG_FLAG);
                 CommPort.Write(MsgBuffer, 0, MsgBuffer_Size);
 
                 return true;
@@ -336,6 +336,11 @@ namespace Ud700Dali
                         }
                         RecMessage_Size = count - 1;
                         return true;
+                    }
+                    if (b == MSG_ESCAPE)
+                    {
+                        escape = MSG_ESCAPE_MASK;
+                        continue;
                     }
 
                     b ^= escape;
