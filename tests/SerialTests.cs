@@ -84,9 +84,9 @@ public sealed class SerialTests : IDisposable
 		states.Add((port_name, progress, connect));
 	}
 
-	CommDali Open()
+	void Open()
 	{
-		return comm = SerialLine.Open<CommDali>(line.Port);
+		comm = SerialLine.Open<CommDali>(line.Port);
 	}
 
 	static ChannelData PowerOn()
