@@ -197,9 +197,7 @@ namespace Ud700Dali
 
 				for (int i = 0; i < Scenes.Length; i++)
 				{
-					// Value's 255 marks a masked scene, which stays 255; any other is stored as its
-					// DALI level.
-					result.Scenes[i] = (Scenes[i].Value == 255) ? (byte) 255 : Scenes[i].DaliLevel;
+					result.Scenes[i] = Scenes[i].DaliLevel;
 				}
 
 				result.FadeTime = FadeTime;

@@ -68,7 +68,7 @@ namespace Ud700Dali
         /// </summary>
         public byte DaliLevel
         {
-            get { return DaliCalc.PercentToDali(Value); }
+            get { return (Value == 255) ? (byte) 255 : DaliCalc.PercentToDali(Value); }
             set 
             {
                 try
