@@ -137,10 +137,11 @@ namespace DaliModule
 
 				case 0x14:		// write memory: page, offset, bytes
 					byte[] page = Page(request[1]);
+					int offset = request[2];
 
-					for (int i = 3; i < request.Count && request[2] + i - 3 < page.Length; i++)
+					for (int i = 3; i < request.Count && offset < page.Length; i++)
 					{
-						page[request[2] + i - 3] = request[i];
+						page[offset++] = request[i];
 					}
 					break;
 
