@@ -13,6 +13,7 @@ namespace Ud700Dali
         private static bool LocResources_IsSet = false;
 
         App() {
+            InitializeComponent();
             LocalizedResources(App.Current.Resources);
         }
 
