@@ -133,7 +133,7 @@ namespace Ud700Dali
 							// Found!
 							if (detectCallback != null)
 							{
-								detectCallback.Invoke(this, port.PortName, 100, true);
+								detectCallback?.Invoke(this, port.PortName, 100, true);
 								detectCallback = null;
 							}
 
@@ -152,7 +152,7 @@ namespace Ud700Dali
 				// Open not ok.
 				if (detectCallback != null)
 				{
-					detectCallback.Invoke(this, null, 100, false);
+					detectCallback?.Invoke(this, null, 100, false);
 				}
 			}
 			finally
@@ -192,7 +192,7 @@ namespace Ud700Dali
 						{
 							// Progress before trying port i. With 4 ports, i = 1 reports 100 * 1 /
 							// 4 = 25. Multiplying first keeps integer division from giving 0.
-							detectCallback.Invoke(this, port.PortName, 100 * i / ports.Length, false);
+							detectCallback?.Invoke(this, port.PortName, 100 * i / ports.Length, false);
 						}
 
                         OpenResult openResult = OpenPort(port);
@@ -204,7 +204,7 @@ namespace Ud700Dali
                                 // Found!
                                 if (detectCallback != null)
 								{
-									detectCallback.Invoke(this, port.PortName, 100, true);
+									detectCallback?.Invoke(this, port.PortName, 100, true);
 									detectCallback = null;
 								}
 
@@ -234,7 +234,7 @@ namespace Ud700Dali
                 {
                     // A call-back is still set here only when no port answered. The null port name
                     // marks that case.
-                    detectCallback.Invoke(this, null, 100, true);
+                    detectCallback?.Invoke(this, null, 100, true);
                 }
 
 				if (port != null && port.IsOpen)
@@ -463,7 +463,8 @@ namespace Ud700Dali
 			dialog.ShowDialog();
 
 			// ShowDialog has returned, closed either by the worker or by Cancel. The port is then
-			// closed here.
+			// closed here, which ends a transfer still running, and the worker is waited for
+			// before its Result is read.
 			try
 			{
 				Close();
@@ -472,6 +473,8 @@ namespace Ud700Dali
 			{
 				// Ignore any errors; already reported via result
 			}
+
+			t.Join();
 
 			Dictionary<string, object> result = dialog.Result;
 
@@ -512,17 +515,17 @@ namespace Ud700Dali
 				{
 					dialog.Result["error"] = Application.Current.FindResource("Port_Open_Error");
 				}
-
-				// The dialog belongs to the UI thread, so it is closed through its dispatcher
-				// rather than from this thread.
-				dialog.cancelButton.Dispatcher.BeginInvoke(new Action(() =>
-				{
-					dialog.Close();
-				}));
 			}
 			catch (Exception)
 			{
 			}
+
+			// The dialog belongs to the UI thread, so it is closed through its dispatcher
+			// rather than from this thread, also after an exception.
+			dialog.cancelButton.Dispatcher.BeginInvoke(new Action(() =>
+			{
+				dialog.Close();
+			}));
 		}
 
 		public Dictionary<string, object>	LoadData(string comm_port)

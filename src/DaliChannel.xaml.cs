@@ -231,6 +231,8 @@ namespace Ud700Dali
 
 				MinimumLevel = value.MinLevel;
 				MaximumLevel = value.MaxLevel;
+				// Set again: a minimum above the old maximum was pulled down to it above.
+				MinimumLevel = value.MinLevel;
 	
 				sliderFailLevel.Value = value.FailureLevel;
 				sliderStartLevel.Value = value.StartLevel;
