@@ -105,7 +105,7 @@ namespace Ud700Dali
         private int InputBuffer_Size = 0;
         private int InputBuffer_Index = 0;
 
-        private byte[] RecMessge = new byte[1024];
+        private byte[] RecMessage = new byte[1024];
         private int RecMessage_Size = 0;
         private int RecMessage_Index = 0;
 
@@ -255,18 +255,18 @@ namespace Ud700Dali
 
         public int Receive_Int16()
         {
-            int value = (int)Receive();
-            value |= (int)Receive() << 8;
+            int value = Receive();
+            value |= Receive() << 8;
   
             return value;
         }
 
         public int Receive_Int32()
         {
-            int value = (int)Receive();
-            value |= (int)Receive() << 8;
-            value |= (int)Receive() << 16;
-            value |= (int)Receive() << 24;
+            int value = Receive();
+            value |= Receive() << 8;
+            value |= Receive() << 16;
+            value |= Receive() << 24;
 
             return value;
         }
@@ -282,19 +282,19 @@ namespace Ud700Dali
             switch (chunk & CHUNK_MASK)
             {
                 case CHUNK_BYTE:
-                    value = (int)ReadMessage();
+                    value = ReadMessage();
                     break;
 
                 case CHUNK_U16:
-                    value = (int)ReadMessage();
-                    value |= (int)ReadMessage() << 8;
+                    value = ReadMessage();
+                    value |= ReadMessage() << 8;
                     break;
 
                 case CHUNK_U32:
-                    value = (int)ReadMessage();
-                    value |= (int)ReadMessage() << 8;
-                    value |= (int)ReadMessage() << 16;
-                    value |= (int)ReadMessage() << 24;
+                    value = ReadMessage();
+                    value |= ReadMessage() << 8;
+                    value |= ReadMessage() << 16;
+                    value |= ReadMessage() << 24;
                     break;
 
                 default:
@@ -302,7 +302,7 @@ namespace Ud700Dali
                     break;
             }
 
-            return (int)chunk & ~CHUNK_MASK;
+            return chunk & ~CHUNK_MASK;
         }
 
         /// <summary>
@@ -349,7 +349,7 @@ namespace Ud700Dali
 
                     escape = 0;
 
-                    RecMessge[count++] = b;
+                    RecMessage[count++] = b;
                 }
             }
             catch (Exception)
@@ -394,7 +394,7 @@ namespace Ud700Dali
             {
                 throw new IndexOutOfRangeException();
             }
-            return RecMessge[RecMessage_Index++];
+            return RecMessage[RecMessage_Index++];
         }
 
         public int RecSize()
