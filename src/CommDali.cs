@@ -112,7 +112,6 @@ namespace Ud700Dali
         private void OpenRun()
 		{
 			SerialPort port = new SerialPort();
-			string[] ports = getPortList();
 
 			try
 			{
@@ -264,7 +263,7 @@ namespace Ud700Dali
 		/// </summary>
 		bool DaliMessage_Receive(byte msg_name, int minsize)
 		{
-			if (!ReceiveMessage((byte) MSG_NAME_DALI, (byte) 0, (byte) 0, minsize))
+			if (!ReceiveMessage(MSG_NAME_DALI, 0, 0, minsize))
 			{
 				return (false);
 			};
@@ -283,7 +282,7 @@ namespace Ud700Dali
 			Message_Begin(MSG_NAME_VERSION, 0, 0);
 
 			// The version reply must be at least 5 long. It carries the comm module version first.
-			if (Message_Send() && ReceiveMessage((byte) MSG_NAME_VERSION, (byte) 0, (byte) 0, 5))
+			if (Message_Send() && ReceiveMessage(MSG_NAME_VERSION, 0, 0, 5))
 			{
 				// Fetch module information
 				Version result = new Version();
@@ -292,7 +291,7 @@ namespace Ud700Dali
 				result.CommModule.Major = ReadMessage();
 				result.CommModule.Minor = ReadMessage();
 
-				// If there's enough information, fetch dimmer module ersion information
+				// If there's enough information, fetch dimmer module version information
 				if (RecSize() >= 8)
 				{
 					result.DimmerModules = new ModuleVersion[2];
