@@ -64,7 +64,6 @@ namespace Ud700Dali
             ini.IniWriteValue(section, "RandomAddress", RandomAddress.ToString("X6"));
             ini.IniWriteValue(section, "ShortAddress", ShortAddress.ToString("X2"));
             ini.IniWriteValue(section, "FadeTime", FadeTime.ToString());
-            ini.IniWriteValue(section, "FadeTime", FadeTime.ToString());
             ini.IniWriteValue(section, "Groups", Groups.ToString());
 
             for (int i=0; i<Scenes.Length; i++)
@@ -72,8 +71,6 @@ namespace Ud700Dali
                 ini.IniWriteValue(section, "Scene"+i, Scenes[i].ToString());
             }
 
-            ini.IniWriteValue(section, "Groups", Groups.ToString());
-            ini.IniWriteValue(section, "FadeTime", FadeTime.ToString());
             ini.IniWriteValue(section, "FadeRate", FadeRate.ToString());
             ini.IniWriteValue(section, "MinLevel", MinLevel.ToString());
             ini.IniWriteValue(section, "MaxLevel", MaxLevel.ToString());
@@ -193,7 +190,7 @@ namespace Ud700Dali
         public void Store(Comm comm)
         {
             comm.Chunk_WriteU32(CHUNK_RANDOM_ADDRESS, (int)RandomAddress);
-            comm.Chunk_Write(CHUNK_SHORT_ADDRESS, (byte)ShortAddress);
+            comm.Chunk_Write(CHUNK_SHORT_ADDRESS, ShortAddress);
             comm.Chunk_WriteU32(CHUNK_GROUPS, (int)Groups);
             // The scene index is reset to 0 just before the scene chunks. The receiver puts each
             // scene chunk at the current index and then advances it, so the 16 scenes land in
@@ -203,7 +200,7 @@ namespace Ud700Dali
             {
                 comm.Chunk_Write(CHUNK_SCENE, Scenes[i]);
             }
-            comm.Chunk_WriteU16(CHUNK_FADE_TIME, (int)FadeTime);
+            comm.Chunk_WriteU16(CHUNK_FADE_TIME, FadeTime);
             comm.Chunk_Write(CHUNK_FADE_RATE, FadeRate);
             comm.Chunk_Write(CHUNK_MIN_LEVEL, MinLevel);
             comm.Chunk_Write(CHUNK_MAX_LEVEL, MaxLevel);
