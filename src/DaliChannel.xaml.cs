@@ -285,11 +285,11 @@ namespace Ud700Dali
 			RateDecode = new uint[Rates.Length];
 			n = 0;
 
-			foreach (string fraction in Rates)
+			foreach (string entry in Rates)
 			{
 				// Each resource entry is "hex value:label". Splitting at the first colon lets the
 				// label itself contain colons.
-				string[] parts = fraction.Split(new char[] { ':' }, 2);
+				string[] parts = entry.Split(new char[] { ':' }, 2);
 
 				// Parsed with invariant culture so the value does not depend on the user's locale.
 				RateDecode[n++] = UInt32.Parse(parts[0], System.Globalization.NumberStyles.HexNumber, System.Globalization.NumberFormatInfo.InvariantInfo);
@@ -306,9 +306,9 @@ namespace Ud700Dali
 			FadeDecode = new uint[Times.Length];
 			n = 0;
 
-			foreach (string fraction in Times)
+			foreach (string entry in Times)
 			{
-				string[] parts = fraction.Split(new char[] { ':' }, 2);
+				string[] parts = entry.Split(new char[] { ':' }, 2);
 
 				FadeDecode[n++] = UInt32.Parse(parts[0], System.Globalization.NumberStyles.HexNumber, System.Globalization.NumberFormatInfo.InvariantInfo);
 				FadeStrings.Add(parts[1]);
@@ -317,8 +317,8 @@ namespace Ud700Dali
 			fadeTime.ItemsSource = FadeStrings;
 
 			// Make combo box consistent
-			FadeRate = (byte) 7;
-			FadeTime = (ushort) 0;
+			FadeRate = 7;
+			FadeTime = 0;
 
 			// Set defaults
 			sliderMinimum.Value = 1;
