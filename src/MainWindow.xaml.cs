@@ -31,7 +31,7 @@ namespace Ud700Dali
         private void SetArray(byte[] arr, byte value)
         { 
             for (int i = 0; i < arr.Length; i++) 
-                (arr)[i] = value;
+                arr[i] = value;
         }
 
         /// <summary>
@@ -97,22 +97,22 @@ namespace Ud700Dali
         private void DecodeRom()
         {
             int i;
-            string gtin_str = "";
+            string hex_str = "";
 
             for (i = GTIN_ROM_POS; i < GTIN_ROM_POS + 6; i++)
             {
-                gtin_str += string.Format("{0:X2} ", RomPage0[i]);
+                hex_str += string.Format("{0:X2} ", RomPage0[i]);
             }
             if( gtinHex != null)
-                gtinHex.Text = gtin_str;
+                gtinHex.Text = hex_str;
 
-            gtin_str = "";
+            hex_str = "";
             for (i = SERIAL_NUMBER_ROM_POS; i < HW_VER_ROM_POS; i++)
             {
-                gtin_str += string.Format("{0:X2} ", RomPage0[i]);
+                hex_str += string.Format("{0:X2} ", RomPage0[i]);
             }
             if(serialHex != null)
-            serialHex.Text = gtin_str;
+            serialHex.Text = hex_str;
 
             if(fwVersionHex!=null)
                 fwVersionHex.Text = string.Format("{0:X2} {1:X2}", RomPage0[FW_VER_ROM_POS],RomPage0[FW_VER_ROM_POS+1]);
