@@ -132,8 +132,6 @@ namespace Ud700Dali
             textPerc.Visibility = Visibility.Visible;
         }
 
-        static int aux = 0;
-
         /// <summary>
         /// When the user unchecks the box, the scene is masked. The lock works the same way as in
         /// Checked.
