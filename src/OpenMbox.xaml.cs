@@ -25,16 +25,16 @@ namespace Ud700Dali
                 PortName = null;
             string[] ports = Comm.getPortList();
             Array.Sort(ports);
-            ObservableCollection<string> fruits = new ObservableCollection<string>();
+            ObservableCollection<string> portItems = new ObservableCollection<string>();
             bool thisPortExists = false;
             foreach (string p in ports)
             {
-                fruits.Add(p);
+                portItems.Add(p);
                 if (p == PortName)
                     thisPortExists = true;
             }
 
-            portName.ItemsSource = fruits;
+            portName.ItemsSource = portItems;
 
             if (thisPortExists)
                 portName.Text = PortName;
