@@ -38,7 +38,7 @@ namespace Ud700Dali
                         break;
                 }
 
-                // Add Resf
+                // Add resources
                 if (LocResourceUri != null)
                 {
                     LocResources = new ResourceDictionary();
