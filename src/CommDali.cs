@@ -130,11 +130,8 @@ namespace Ud700Dali
 						if (GetVersion() != null)
 						{
 							// Found!
-							if (detectCallback != null)
-							{
-								detectCallback?.Invoke(this, port.PortName, 100, true);
-								detectCallback = null;
-							}
+							detectCallback?.Invoke(this, port.PortName, 100, true);
+							detectCallback = null;
 
 							// Nulling the local keeps the finally block from closing the port that
 							// just answered.
@@ -149,10 +146,7 @@ namespace Ud700Dali
 				}
 
 				// Open not ok.
-				if (detectCallback != null)
-				{
-					detectCallback?.Invoke(this, null, 100, false);
-				}
+				detectCallback?.Invoke(this, null, 100, false);
 			}
 			finally
 			{
@@ -187,12 +181,9 @@ namespace Ud700Dali
 
 						SetPortParams(port);
 
-						if (detectCallback != null)
-						{
-							// Progress before trying port i. With 4 ports, i = 1 reports 100 * 1 /
-							// 4 = 25. Multiplying first keeps integer division from giving 0.
-							detectCallback?.Invoke(this, port.PortName, 100 * i / ports.Length, false);
-						}
+						// Progress before trying port i. With 4 ports, i = 1 reports 100 * 1 /
+						// 4 = 25. Multiplying first keeps integer division from giving 0.
+						detectCallback?.Invoke(this, port.PortName, 100 * i / ports.Length, false);
 
                         OpenResult openResult = OpenPort(port);
 
@@ -201,11 +192,8 @@ namespace Ud700Dali
                             if (GetVersion() != null)
 							{
                                 // Found!
-                                if (detectCallback != null)
-								{
-									detectCallback?.Invoke(this, port.PortName, 100, true);
-									detectCallback = null;
-								}
+                                detectCallback?.Invoke(this, port.PortName, 100, true);
+                                detectCallback = null;
 
 								Close();
 								return;
@@ -229,12 +217,9 @@ namespace Ud700Dali
 			finally
 			{
                 // Not found
-                if (detectCallback != null)
-                {
-                    // A call-back is still set here only when no port answered. The null port name
-                    // marks that case.
-                    detectCallback?.Invoke(this, null, 100, true);
-                }
+                // A call-back is still set here only when no port answered. The null port name
+                // marks that case.
+                detectCallback?.Invoke(this, null, 100, true);
 
 				if (port != null && port.IsOpen)
 				{
